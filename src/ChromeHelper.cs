@@ -124,9 +124,8 @@ namespace MyHarmonyLauncher
                 // State with its in-memory state.
                 bool chromeInstanceKilled;
                 KillChrome(out chromeInstanceKilled);
-                // Last is null when excluded_schemes is empty, so the add throws and the file is
-                // left unchanged.
-                excludedSchemenode.Last.AddAfterSelf(harmonyNode);
+                // Added to the object itself, so an empty excluded_schemes takes it too.
+                ((JObject)excludedSchemenode).Add(harmonyNode);
                 string output = JsonConvert.SerializeObject(localStoreJsonObject, Newtonsoft.Json.Formatting.Indented);
                 // Rewrites the whole file indented; Chrome reads it the same as the compact form.
                 File.WriteAllText(file, output);

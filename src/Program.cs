@@ -96,7 +96,7 @@ namespace MyHarmonyLauncher
             }
 
             Process[] MyHarmonysers = Process.GetProcessesByName("MyHarmony");
-            if (MyHarmonysers != null && MyHarmonysers.Length > 1
+            if (MyHarmonysers != null && MyHarmonysers.Length > 0
                 && args.Length == 0)
             {
                 foreach (Process p in MyHarmonysers)

@@ -304,7 +304,7 @@ namespace MyHarmonyLauncher
 
                 ProcessStartInfo s = new ProcessStartInfo();
                 s.FileName = appPath;
-                s.WorkingDirectory = GetBaseDirectory() + "AppFiles\\";
+                s.WorkingDirectory = GetBaseDirectory() + "AppFiles";
                 s.UseShellExecute = true;
                 s.Verb = "runas";
 
