@@ -129,12 +129,28 @@ namespace MyHarmonyLauncher.Tests
         }
 
         [Fact]
-        public void SecondStartSwitchesToRunningMyHarmonyOrLauncher()
+        public void SecondStartSwitchesToRunningMyHarmony()
         {
             Run("NO_SERVER=1");
             string[] started = Run("NO_SERVER=1");
 
             Assert.Single(started);
+            Assert.StartsWith("SwitchToThisWindow", Read("User32.log"));
+        }
+
+        [Fact]
+        public void SecondStartSwitchesToRunningLauncher()
+        {
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "AppFiles.zip"), "not a zip");
+            Start("NO_SERVER=1");
+            for (int i = 0; i < 120 && !Directory.Exists(Path.Combine(dir, "AppFiles")); i++)
+            {
+                System.Threading.Thread.Sleep(1000);
+            }
+
+            Run("NO_SERVER=1");
+
             Assert.StartsWith("SwitchToThisWindow", Read("User32.log"));
         }
 
