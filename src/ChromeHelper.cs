@@ -88,13 +88,20 @@ namespace MyHarmonyLauncher
             {
                 // Set as soon as any process is found, even if a kill later fails.
                 chromeInstanceKilled = true;
-                if (p.MainWindowHandle.Equals(IntPtr.Zero))
+                try
                 {
-                    p.Kill();
+                    if (p.MainWindowHandle.Equals(IntPtr.Zero))
+                    {
+                        p.Kill();
+                    }
+                    else
+                    {
+                        p.Kill();
+                    }
                 }
-                else
+                catch (Exception) when (p.HasExited)
                 {
-                    p.Kill();
+                    // Ended already, with the browser process that it belonged to.
                 }
             }
         }

@@ -9,7 +9,7 @@ namespace MyHarmonyLauncher
         /// </summary>
         public const string Latest_URL = "http://dev-app.builds.example/latest/";
         public const string Stable_URL = "http://dev-app.builds.example/stable/";
-        public const string Prod_URL = "http://app.builds.example/prod/";
+        public const string Prod_URL = "https://app.builds.example/prod/";
         public const string TBP_URL = "http://tbp-app.builds.example/prod/";
         public const string PREVIEW_URL = "http://preview-app.builds.example/preview/";
         public const string BETA_URL = "http://dev-app.builds.example/beta/";

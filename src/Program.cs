@@ -215,6 +215,7 @@ namespace MyHarmonyLauncher
                 //设置默认图标(达到和游戏一样的图标)
                 Microsoft.Win32.RegistryKey DefaultIcon = LauncherSchemaHandler.CreateSubKey("DefaultIcon");
                 DefaultIcon.SetValue("", AppDomain.CurrentDomain.BaseDirectory + "MyHarmonyLauncher.exe,1");
+                DefaultIcon.Close();
 
                 Microsoft.Win32.RegistryKey shell = LauncherSchemaHandler.CreateSubKey("shell");
                 Microsoft.Win32.RegistryKey open = shell.CreateSubKey("open");
@@ -222,6 +223,9 @@ namespace MyHarmonyLauncher
                 string s = string.Format("\"{0}MyHarmonyLauncher.exe\" \"%1\"", AppDomain.CurrentDomain.BaseDirectory);
 
                 command.SetValue("", s);
+                command.Close();
+                open.Close();
+                shell.Close();
 
                 //关闭注册表
                 LauncherSchemaHandler.Close();

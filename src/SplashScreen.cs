@@ -170,19 +170,26 @@ namespace MyHarmonyLauncher
                         }
                     }
                 }
-                try{ File.Delete("AppFiles.zip"); }catch{}
+                try{ File.Delete(GetBaseDirectory() + "AppFiles.zip"); }catch{}
             }
             catch (Exception e)
             {
+                // The half-extracted folder is removed, leaving it first, so the next start (the
+                // elevated copy too) extracts again.
+                try
+                {
+                    System.IO.Directory.SetCurrentDirectory(GetBaseDirectory());
+                    System.IO.Directory.Delete(appFilesPath, true);
+                }
+                catch { }
                 if (!AsAdmin)
                 {
                     RunThisAsAdmin();
+                    // The elevated copy goes on; this one ends here.
+                    Environment.Exit(0);
                 }
                 else
                 {
-                    try { System.IO.Directory.Delete("AppFiles", true); }
-                    catch { }
-
                     mainForm mf = new mainForm(this);
 
                     mf.CommonErrorMessage(Resources.Resources.ExtractError,
@@ -210,7 +217,7 @@ namespace MyHarmonyLauncher
                 {
                     if (!string.IsNullOrEmpty(args[i]))
                     {
-                        startInfo.Arguments = startInfo.Arguments + args[i] + " "; ; ;
+                        startInfo.Arguments = startInfo.Arguments + "\"" + args[i] + "\" "; ; ;
                     }
                 }
             }
@@ -356,8 +363,8 @@ namespace MyHarmonyLauncher
                 try
                 {
                     String xmlStr = String.Empty;
-                    WebClient client = new WebClient();
-                    xmlStr = client.DownloadString(new Uri(ConfigBaseURL() + "serviceConfig.xml"));
+                    using (WebClient client = new WebClient())
+                        xmlStr = client.DownloadString(new Uri(ConfigBaseURL() + "serviceConfig.xml"));
 
                     if (!String.IsNullOrEmpty(xmlStr))
                     {
@@ -398,11 +405,11 @@ namespace MyHarmonyLauncher
         {
             try
             {
-                return "http://app.remotesetup.example/prod/";
+                return "https://app.remotesetup.example/prod/";
             }
             catch
             {
-                return "http://app.remotesetup.example/prod/";   // Default server URL
+                return "https://app.remotesetup.example/prod/";   // Default server URL
             }
         }
 

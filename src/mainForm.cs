@@ -61,8 +61,8 @@ namespace MyHarmonyLauncher
                 logRequest.date = DateTime.Now;
                 logRequest.host = Environment.MachineName;
                 logRequest.LogType = "Error";
-                WebClient client = new WebClient();
-                client.UploadString(new Uri(splashScreen.LogglyURL), JsonCreater.ToJson(logRequest));
+                using (WebClient client = new WebClient())
+                    client.UploadString(new Uri(splashScreen.LogglyURL), JsonCreater.ToJson(logRequest));
             }
             catch { }
         }
@@ -76,8 +76,8 @@ namespace MyHarmonyLauncher
             string baseDir = splashScreen.GetBaseDirectory();
             try
             {
-                WebClient client = new WebClient();
-                client.DownloadFile(new Uri(DownloadURLSettings.Prod_URL + "AppFiles.zip"), baseDir + "AppFiles.zip");
+                using (WebClient client = new WebClient())
+                    client.DownloadFile(new Uri(DownloadURLSettings.Prod_URL + "AppFiles.zip"), baseDir + "AppFiles.zip");
             }
             catch (Exception ex)
             {

@@ -23,6 +23,14 @@ mkdir -p "$dir/Helpers" "$dir/server/prod" "$build/update"
 cp "$build/launcher/"* "$dir"
 gcc -shared -fPIC -o "$dir/libUser32.so" "$top/stubs/User32.c"
 gcc -shared -fPIC -o "$build/libProcessNames.so" "$top/stubs/ProcessNames.c" -ldl
+# The server's certificate, for the hosts that the launcher reaches over HTTPS, trusted by the
+# Mono store of this layout alone (XDG_CONFIG_HOME below).
+if [ ! -f "$build/key.pem" ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=stand-in -keyout "$build/key.pem" \
+        -addext "subjectAltName=DNS:app.remotesetup.example,DNS:app.builds.example" -out "$build/cert.pem" 2> /dev/null
+    mkdir -p "$build/.mono/new-certs/Trust"
+    cp "$build/cert.pem" "$build/.mono/new-certs/Trust/$(openssl x509 -hash -noout -in "$build/cert.pem").0"
+fi
 [ -f "$dir/Helpers/AppVersion.log" ] || echo 1.0.1.252 > "$dir/Helpers/AppVersion.log"
 [ -f "$dir/AppFiles.zip" ] || (cd "$build/app" && python3 -m zipfile -c "$dir/AppFiles.zip" MyHarmony.exe)
 
@@ -36,11 +44,11 @@ sed "${UPDATE_VERSION:+s|<WinUpdateVersion>.*<|<WinUpdateVersion>$UPDATE_VERSION
 
 # A server that already answers on the port (that of a launcher still running) is used as it is.
 if [ -z "$NO_SERVER" ] && ! python3 -c "import socket; socket.create_connection(('127.0.0.1', $port))" 2> /dev/null; then
-    python3 "$top/stubs/server.py" "$dir/server" "$port" &
+    python3 "$top/stubs/server.py" "$dir/server" "$port" "$build/cert.pem" "$build/key.pem" &
     trap "kill $!" EXIT
     sleep 1
 fi
-export MONO_IOMAP=all http_proxy=http://127.0.0.1:$port/ LD_PRELOAD=$build/libProcessNames.so
+export MONO_IOMAP=all http_proxy=http://127.0.0.1:$port/ XDG_CONFIG_HOME=$build LD_PRELOAD=$build/libProcessNames.so
 cd "$dir"
 mono MyHarmonyLauncher.exe "$@" || true
 # An update goes on in the update copy and the new launcher, which are started by their full path.

@@ -144,27 +144,28 @@ namespace MyHarmonyLauncher.Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "AppFiles.zip"), "not a zip");
             Start("NO_SERVER=1");
-            for (int i = 0; i < 120 && !Directory.Exists(Path.Combine(dir, "AppFiles")); i++)
-            {
-                System.Threading.Thread.Sleep(1000);
-            }
+            Process.Start("xdotool", "search --sync --name ^MyHarmony$").WaitForExit(120000);
 
             Run("NO_SERVER=1");
 
             Assert.StartsWith("SwitchToThisWindow", Read("User32.log"));
         }
 
-        [Fact]
-        public void UnpackFailureShowsAndReportsErrorAndClosingEnds()
+        /// <summary>Without admin rights the restart throws under Mono, so that copy shows its error.</summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void UnpackFailureShowsAndReportsErrorRemovesAppFilesAndClosingEnds(bool asAdmin)
         {
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "AppFiles.zip"), "not a zip");
 
-            Confirm(Start(null));
+            Confirm(asAdmin ? Start(null, "AsAdmin") : Start(null));
 
             string report = Read("server/posts.log");
             Assert.Contains("{\"msg\":\"MyHarmony could not unpack its files.\\n", report);
             Assert.Contains("\"LogType\":\"Error\"}", report);
+            Assert.False(Directory.Exists(Path.Combine(dir, "AppFiles")));
         }
     }
 }
