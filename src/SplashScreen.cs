@@ -174,7 +174,7 @@ namespace MyHarmonyLauncher
             }
             catch (Exception e)
             {
-                // The half-extracted folder is removed, leaving it first, so the next start (the
+                // Steps out of the half-extracted folder and removes it, so the next start (the
                 // elevated copy too) extracts again.
                 try
                 {
