@@ -28,12 +28,12 @@ namespace MyHarmonyLauncher
             {
                 for (int i = 0; i < args.Length; i++)
                 {
-                    string Iarg = args[i];
-                    if (!string.IsNullOrEmpty(Iarg))
+                    string arg = args[i];
+                    if (!string.IsNullOrEmpty(arg))
                     {
                         // The AsAdmin argument marks a restart with elevated rights. The pause
                         // gives the copy that started it time to exit.
-                        if (Iarg == "AsAdmin")
+                        if (arg == "AsAdmin")
                         {
                             AsAdmin = true;
                             Thread.Sleep(500);
@@ -77,16 +77,16 @@ namespace MyHarmonyLauncher
             {
             }
 
-            Process[] Lauchersers = Process.GetProcessesByName("MyHarmonyLauncher");
+            Process[] launcherProcesses = Process.GetProcessesByName("MyHarmonyLauncher");
             // GetProcessesByName includes the current process, so a count above one means another
             // launcher is already running. An elevated restart or any command-line launch skips
             // this check, so a web launch always reaches the splash screen.
-            if (Lauchersers != null && Lauchersers.Length > 1
+            if (launcherProcesses != null && launcherProcesses.Length > 1
                 && AsAdmin == false && args.Length == 0)
             {
-                foreach (Process p in Lauchersers)
+                foreach (Process p in launcherProcesses)
                 {
-                    if (p.Id.ToString() != Process.GetCurrentProcess().Id.ToString())
+                    if (p.Id != Process.GetCurrentProcess().Id)
                     {
                         SwitchToThisWindow(p.MainWindowHandle, true);
                     }
@@ -95,13 +95,13 @@ namespace MyHarmonyLauncher
                 return;
             }
 
-            Process[] MyHarmonysers = Process.GetProcessesByName("MyHarmony");
-            if (MyHarmonysers != null && MyHarmonysers.Length > 0
+            Process[] myHarmonyProcesses = Process.GetProcessesByName("MyHarmony");
+            if (myHarmonyProcesses != null && myHarmonyProcesses.Length > 0
                 && args.Length == 0)
             {
-                foreach (Process p in MyHarmonysers)
+                foreach (Process p in myHarmonyProcesses)
                 {
-                    if (p.Id.ToString() != Process.GetCurrentProcess().Id.ToString())
+                    if (p.Id != Process.GetCurrentProcess().Id)
                     {
                         SwitchToThisWindow(p.MainWindowHandle, true);
                     }
@@ -116,9 +116,9 @@ namespace MyHarmonyLauncher
             {
                 try
                 {
-                    foreach (Process p in MyHarmonysers)
+                    foreach (Process p in myHarmonyProcesses)
                     {
-                        if (p.Id.ToString() != Process.GetCurrentProcess().Id.ToString())
+                        if (p.Id != Process.GetCurrentProcess().Id)
                         {
                             try
                             {
