@@ -40,12 +40,12 @@ namespace MyHarmonyLauncher
         public SplashScreen()
         {
             InitializeComponent();
-            this.Shown += new EventHandler(this.BaseForm_Shown);
+            this.Shown += new EventHandler(this.SplashScreen_Shown);
             this.LoadCompleted += new SplashScreen.LoadCompletedEventHandler(this.SplashScreen_LoadCompleted);
         }
 
-        // Window XP
-        public static bool IsWinXPOrHigher()
+        // Windows XP (version 5.1, or 5.2 for its 64-bit edition)
+        public static bool IsWinXP()
         {
             OperatingSystem os = Environment.OSVersion;
             return (os.Platform == PlatformID.Win32NT) &&
@@ -72,7 +72,7 @@ namespace MyHarmonyLauncher
         }
 
 
-        private void BaseForm_Shown(object sender, EventArgs e)
+        private void SplashScreen_Shown(object sender, EventArgs e)
         {
             System.Windows.Forms.Application.DoEvents();
             if (this.LoadCompleted != null)
@@ -115,7 +115,7 @@ namespace MyHarmonyLauncher
             if (!appFilesExtracted)
             {
                 this.ExtractAppFiles(appFilesPath);
-                if (SplashScreen.IsWinXPOrHigher())
+                if (SplashScreen.IsWinXP())
                 {
                     try{ File.Delete("OPENGL32.dll"); }catch{}
                 }
@@ -153,7 +153,7 @@ namespace MyHarmonyLauncher
                             using (FileStream streamWriter = System.IO.File.Create(entry.Name))
                             {
                                 int size = 2048;
-                                byte[] data = new byte[2048];
+                                byte[] data = new byte[size];
                                 while (true)
                                 {
                                     size = inputStream.Read(data, 0, data.Length);
@@ -217,7 +217,7 @@ namespace MyHarmonyLauncher
                 {
                     if (!string.IsNullOrEmpty(args[i]))
                     {
-                        startInfo.Arguments = startInfo.Arguments + "\"" + args[i] + "\" "; ; ;
+                        startInfo.Arguments = startInfo.Arguments + "\"" + args[i] + "\" ";
                     }
                 }
             }
