@@ -28,12 +28,11 @@ namespace MyHarmonyLauncher
             try
             {
                 // Do not set the flag when the machine os is older than windows 8
-                if (!(IsMachineRunningOnWindows8()))
+                if (!IsMachineRunningOnWindows8OrLater())
                 {
                     return;
                 }
-                String file = GetLocalStoreFilePath();
-                AddHarmonyEntryToChromeLocalStore(file);
+                AddHarmonyEntryToChromeLocalStore(GetLocalStoreFilePath());
             }
             catch (Exception ex)
             {
@@ -50,15 +49,14 @@ namespace MyHarmonyLauncher
         {
             string LocalStorePath = "\\Google\\Chrome\\User Data\\Local State";
             string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            String file = folderPath + LocalStorePath;
-            return file;
+            return folderPath + LocalStorePath;
         }
 
         /// <summary>
         /// Checks if the machine is running windows 8 or later
         /// </summary>
         /// <returns>true if windows 8 or later. false otherwise</returns>
-        private static bool IsMachineRunningOnWindows8()
+        private static bool IsMachineRunningOnWindows8OrLater()
         {
             // Minimum windows version to check for existence of harmony entry
             Version minOsVersion = new Version(6, 2, 9200, 0);
@@ -90,14 +88,7 @@ namespace MyHarmonyLauncher
                 chromeInstanceKilled = true;
                 try
                 {
-                    if (p.MainWindowHandle.Equals(IntPtr.Zero))
-                    {
-                        p.Kill();
-                    }
-                    else
-                    {
-                        p.Kill();
-                    }
+                    p.Kill();
                 }
                 catch (Exception) when (p.HasExited)
                 {
@@ -121,8 +112,8 @@ namespace MyHarmonyLauncher
             JObject localStoreJsonObject = (JObject)JsonConvert.DeserializeObject(jsonData);
             // Throws if protocol_handler or excluded_schemes is absent; the caller catches and
             // logs it.
-            JToken excludedSchemenode = localStoreJsonObject["protocol_handler"]["excluded_schemes"];
-            bool harmonyPropertyPresent = IsHarmonyEntryAlreadyPresent(excludedSchemenode.Children());
+            JToken excludedSchemeNode = localStoreJsonObject["protocol_handler"]["excluded_schemes"];
+            bool harmonyPropertyPresent = IsHarmonyEntryAlreadyPresent(excludedSchemeNode.Children());
 
             // if the flag is already set no need to kill chrome and update the json file.
             if (!harmonyPropertyPresent)
@@ -132,7 +123,7 @@ namespace MyHarmonyLauncher
                 bool chromeInstanceKilled;
                 KillChrome(out chromeInstanceKilled);
                 // Added to the object itself, so an empty excluded_schemes takes it too.
-                ((JObject)excludedSchemenode).Add(harmonyNode);
+                ((JObject)excludedSchemeNode).Add(harmonyNode);
                 string output = JsonConvert.SerializeObject(localStoreJsonObject, Newtonsoft.Json.Formatting.Indented);
                 // Rewrites the whole file indented; Chrome reads it the same as the compact form.
                 File.WriteAllText(file, output);
@@ -193,7 +184,7 @@ namespace MyHarmonyLauncher
                 using (EventLog myLog = new EventLog("Application"))
                 {
                     myLog.Source = "Application";
-                    myLog.WriteEntry(ex.ToString(), EventLogEntryType.Error, 101, (short)1);
+                    myLog.WriteEntry(ex.ToString(), EventLogEntryType.Error, 101, 1);
                 }
             }
             catch { }
