@@ -220,9 +220,7 @@ namespace MyHarmonyLauncher
                 Microsoft.Win32.RegistryKey shell = LauncherSchemaHandler.CreateSubKey("shell");
                 Microsoft.Win32.RegistryKey open = shell.CreateSubKey("open");
                 Microsoft.Win32.RegistryKey command = open.CreateSubKey("command");
-                string s = string.Format("\"{0}MyHarmonyLauncher.exe\" \"%1\"", AppDomain.CurrentDomain.BaseDirectory);
-
-                command.SetValue("", s);
+                command.SetValue("", string.Format("\"{0}MyHarmonyLauncher.exe\" \"%1\"", AppDomain.CurrentDomain.BaseDirectory));
                 command.Close();
                 open.Close();
                 shell.Close();
